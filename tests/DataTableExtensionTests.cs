@@ -38,7 +38,7 @@ namespace Service.Data.Tests
         }
 
         [Fact]
-        public void ToDataTableMakesAColumnAPropertyAndNullsDBNull()
+        public void ToDataTableMakesAColumnForEachPropertyAndStoresNullAsDBNull()
         {
             DataTable table = new[] { new User { Id = 7, Name = null } }.ToDataTable();
             Assert.Equal(new[] { "Id", "Name", "Missing" }, new[] { table.Columns[0].ColumnName, table.Columns[1].ColumnName, table.Columns[2].ColumnName });

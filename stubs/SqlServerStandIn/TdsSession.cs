@@ -256,9 +256,16 @@ namespace SqlServerStandIn
         void TransactionRequest(byte[] message)
         {
             int request = BitConverter.ToUInt16(message, HeadersLength(message));
+            string sql = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
+            if (sql == null)
+            {
+                Error("The stand-in does not take transaction manager requests of type " + request + ".");
+                Done(DoneToken, DoneError, 0);
+                return;
+            }
             try
             {
-                using (SqliteCommand command = new SqliteCommand(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", db))
+                using (SqliteCommand command = new SqliteCommand(sql, db))
                 {
                     command.ExecuteNonQuery();
                 }
