@@ -37,16 +37,15 @@ namespace Service.Data
             Type ty = typeof(T);
             DataTable result = new DataTable();
 
-            // There is one column per public property, typed by the property's type. A Nullable<T>
-            // property makes Columns.Add throw NotSupportedException, because DataSet columns do
-            // not accept nullable types.
-            Array.ForEach<PropertyInfo>(ty.GetProperties(), p => { properties.Add(p); result.Columns.Add(p.Name, p.PropertyType); });
+            // There is one column per public property, typed by the property's type. DataSet columns
+            // do not accept nullable types, so a Nullable<T> property gets a column of type T.
+            Array.ForEach<PropertyInfo>(ty.GetProperties(), p => { properties.Add(p); result.Columns.Add(p.Name, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType); });
 
             foreach (var item in value)
             {
                 var datarow = result.NewRow();
-                // A null property value stored through the indexer is written as DBNull.
-                properties.ForEach(p => { datarow[p.Name] = p.GetValue(item, null); });
+                // A null property value is written as DBNull.
+                properties.ForEach(p => { datarow[p.Name] = p.GetValue(item, null) ?? DBNull.Value; });
                 result.Rows.Add(datarow);
             }
             return result;

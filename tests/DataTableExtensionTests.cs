@@ -12,6 +12,7 @@ namespace Service.Data.Tests
             public int Id { get; set; }
             public string Name { get; set; }
             public string Missing { get; set; }
+            public int? Age { get; set; }
         }
 
         static DataTable Users()
@@ -40,11 +41,14 @@ namespace Service.Data.Tests
         [Fact]
         public void ToDataTableMakesAColumnForEachPropertyAndStoresNullAsDBNull()
         {
-            DataTable table = new[] { new User { Id = 7, Name = null } }.ToDataTable();
+            DataTable table = new[] { new User { Id = 7, Name = null }, new User { Age = 30 } }.ToDataTable();
             Assert.Equal(new[] { "Id", "Name", "Missing" }, new[] { table.Columns[0].ColumnName, table.Columns[1].ColumnName, table.Columns[2].ColumnName });
             Assert.Equal(typeof(int), table.Columns["Id"].DataType);
             Assert.Equal(7, table.Rows[0]["Id"]);
             Assert.Equal(DBNull.Value, table.Rows[0]["Name"]);
+            Assert.Equal(typeof(int), table.Columns["Age"].DataType);
+            Assert.Equal(DBNull.Value, table.Rows[0]["Age"]);
+            Assert.Equal(30, table.Rows[1]["Age"]);
         }
 
         [Fact]
