@@ -90,9 +90,8 @@ namespace Service.Data
         {
             AuthorizeClass.AuthorizeCheck();
             // For reference types, default(T) is null, so new T() is used. For value types,
-            // default(T) is already the instance, and it is boxed, so properties are set on a copy
-            // and a struct comes back unchanged.
-            T t = default(T) != null ? default(T) : new T();
+            // default(T) is already the instance; it is boxed once, so SetValue fills that box.
+            object t = default(T) != null ? default(T) : new T();
             PropertyInfo[] objP = t.GetType().GetProperties();
 
             foreach (PropertyInfo item in objP)
@@ -106,7 +105,7 @@ namespace Service.Data
                 }
             }
 
-            return t;
+            return (T)t;
         }
 
 
