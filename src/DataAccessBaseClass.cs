@@ -87,9 +87,8 @@ namespace Service.Data
                 {
                     // The path is joined by plain concatenation, so a relative setting needs a
                     // leading separator, for example "\Config\ProConnInfo.config".
-                    // Environment.CurrentDirectory is the process working directory, which is not
-                    // always the executable's folder.
-                    filename = Environment.CurrentDirectory + configRelativePath;
+                    // The base is the executable's folder, whatever the working directory.
+                    filename = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + configRelativePath;
                 }
             }
             else if (AppType.ToLower() == "b")

@@ -12,6 +12,16 @@ namespace Service.Data.Tests
         public void FindsAndDecryptsTheEntryThroughTheRelativePath()
         {
             Assert.Equal(TestConnStr, ConnString("Test"));
+            string workingFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = System.IO.Path.GetTempPath();
+            try
+            {
+                Assert.Equal(TestConnStr, ConnString("Test"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingFolder;
+            }
         }
 
         [Fact]
