@@ -38,25 +38,21 @@ namespace Service.Data
         /// <returns></returns>
         protected static string ConnString(string db_name)
         {
-            // ConnStr holds the decrypted result and ConStr holds the raw encrypted value read
-            // from the config file.
-            string ConnStr = String.Empty;
-            string ConStr = string.Empty;
+            string EncryptedConnStr = string.Empty;
             try
             {
                 //查找数据库配置。
-                var dataViews = XMLClass.GetXmlData(ProConnInfoPath(), "/root/add[@key='" + db_name + ".DbConnStr']").Tables[0].DefaultView;
+                var dataView = XMLClass.GetXmlData(ProConnInfoPath(), "/root/add[@key='" + db_name + ".DbConnStr']").Tables[0].DefaultView;
 
-                // When several entries match the key, the last one wins. When none match, ConStr
-                // stays empty and that empty value is passed on to Decrypt.
-                foreach (DataRowView rowView in dataViews)
+                // When several entries match the key, the last one wins. When none match,
+                // EncryptedConnStr stays empty and that empty value is passed on to Decrypt.
+                foreach (DataRowView rowView in dataView)
                 {
-                    ConStr = rowView[0].ToString();
+                    EncryptedConnStr = rowView[0].ToString();
                 }
                 // The decryption key is fixed here, so every entry in ProConnInfo.config must be
                 // encrypted with the same key.
-                ConnStr = EncryptClass.Decrypt(ConStr, "11111111");
-                return ConnStr;
+                return EncryptClass.Decrypt(EncryptedConnStr, "11111111");
             }
             catch (Exception ex)
             {
