@@ -244,7 +244,7 @@ namespace Service.Data
                     conn.Open();
                     // This works the same as the overload above: the caller's disposal of the
                     // reader closes the connection.
-                    System.Data.SqlClient.SqlDataReader myReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    SqlDataReader myReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                     return myReader;
                 }
                 catch (Exception E)
